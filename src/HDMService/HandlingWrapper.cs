@@ -871,6 +871,7 @@ namespace HDMService
                     {
                         ConsoleTextOut("Stopping update FTP server");
                         HDMComDll.GetInstance(false).theUpdFTPServer.Stop();
+                        HDMComDll.GetInstance(false).theUpdFTPServer = null;
                         ConsoleTextOut("Update FTP server stopped");
                     }
                 }
