@@ -7,6 +7,7 @@ using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using HDMService;
 using HDMShare;
@@ -73,7 +74,7 @@ namespace HDMService.Tests
 
         private StreamReader AcceptMaster(out StreamWriter outWriter)
         {
-            var accepting = Proxy.AcceptTcpClientAsync();
+            Task<TcpClient> accepting = Proxy.AcceptTcpClientAsync();
             Assert.True(accepting.Wait(10000), "the master did not connect");
             Master = accepting.Result;
             outWriter = new StreamWriter(Master.GetStream());
