@@ -239,7 +239,7 @@ namespace HDMService
             Int32 OneBit = 0;
             if ((Int32)inToday == (Int32)DayOfWeek.Sunday)
             {
-                OneBit = 0x7F;
+                OneBit = 0x40;
             }
             else
             {
@@ -364,7 +364,7 @@ namespace HDMService
                     {
                         tClientDataDefault strk = SharedFunctions.ConvertClientDataToClientDataDefault(package.Data);
                         ConsoleTextOut(("[" + package.Namespace.Replace("RENLETIATrial", "Trial") + "] " +
-                                                Encoding.Default.GetString(strk.Name, 0, strk.NameLen).TrimEnd(new Char[] { (Char)0x00 }).ToUpper()).PadRight(26).Remove(25) +
+                                                Encoding.Default.GetString(strk.Name, 0, Math.Min(Math.Max(strk.NameLen, 0), strk.Name.Length)).TrimEnd(new Char[] { (Char)0x00 }).ToUpper()).PadRight(26).Remove(25) +
                                                 " Online: " + Convert.ToBoolean(strk.Online).ToString().PadRight(6) +
                                                 "Timestamp: " + new DateTime(package.TimeStamp).ToString("MM/dd/yy HH:mm:ss"));
 

@@ -52,7 +52,7 @@ namespace HDMShare
             Byte[] ClientData = new Byte[inDataLength];
             Marshal.Copy(inClientData, ClientData, 0, inDataLength);
             tClientDataDefault strk = SharedFunctions.ConvertClientDataToClientDataDefault(ClientData);
-            String Clientname = Encoding.Default.GetString(strk.Name, 0, strk.NameLen).TrimEnd(new Char[] { (Char)0x00 });
+            String Clientname = Encoding.Default.GetString(strk.Name, 0, Math.Min(Math.Max(strk.NameLen, 0), strk.Name.Length)).TrimEnd(new Char[] { (Char)0x00 });
             theGateClient.setPackage("RENLETIA", HttpUtility.UrlEncode(Clientname), ClientData);
         }
         #endregion

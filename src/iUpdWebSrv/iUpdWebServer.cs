@@ -37,7 +37,7 @@ namespace iUpdWebSrv
                 HttpListenerContext theContext = theListener.EndGetContext(inResult);
                 theListener.BeginGetContext(OnRequest, null);
                 String FileName = Path.GetFullPath(Path.Combine(RootDir, Uri.UnescapeDataString(theContext.Request.Url.AbsolutePath).TrimStart('/')));
-                if (theContext.Request.HttpMethod == "GET" && FileName.StartsWith(Path.GetFullPath(RootDir)) && File.Exists(FileName))
+                if (theContext.Request.HttpMethod == "GET" && FileName.StartsWith(Path.GetFullPath(RootDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) && File.Exists(FileName))
                 {
                     Byte[] FileBytes = File.ReadAllBytes(FileName);
                     theContext.Response.ContentLength64 = FileBytes.Length;

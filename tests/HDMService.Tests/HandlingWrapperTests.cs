@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
@@ -223,14 +224,24 @@ namespace HDMService.Tests
             {
                 StreamWriter toMaster;
                 AcceptMaster(out toMaster);
+                Byte[] longNameLen = ClientData("pc03", 0);
+                longNameLen[5] = 70;                                                                // a name length past the 64 name bytes
                 toMaster.WriteLine(PkgLine("RENLETIA", "PC01", true, ClientData("pc01", 1)));
+                toMaster.WriteLine(PkgLine("RENLETIA", "PC03", true, longNameLen));
                 toMaster.WriteLine(PkgLine("RENLETIATrial", "PC02", false, ClientData("pc02", 1)));
                 toMaster.WriteLine();
                 WaitForText("[Trial] PC02");
+                Assert.Contains("[RENLETIA] PC03           Online: False", Text);
                 Assert.Contains("[RENLETIA] PC01           Online: True  Timestamp: " + DateTime.Now.ToString("MM/dd/yy"), Text);
                 GateClient theGateClient = HDMComDll.GetInstance(false).theGateClient;
                 Assert.Equal(0, SharedFunctions.ConvertClientDataToClientDataDefault(theGateClient.getPackage("RENLETIA", "PC01").Data).Online);
                 Assert.Equal(1, SharedFunctions.ConvertClientDataToClientDataDefault(theGateClient.getPackage("RENLETIATrial", "PC02").Data).Online);
+
+                // the same block from a multicast client becomes its local package
+                GCHandle pinned = GCHandle.Alloc(longNameLen, GCHandleType.Pinned);
+                HDMComDll.GetInstance(false).ClientMCB(pinned.AddrOfPinnedObject(), longNameLen.Length);
+                pinned.Free();
+                Assert.NotNull(theGateClient.getPackage("RENLETIA", "pc03"));
 
                 // after the first batch, a local client stays as it is sent
                 toMaster.WriteLine(PkgLine("RENLETIA", "PC01", true, ClientData("pc01", 1)));
@@ -280,7 +291,7 @@ namespace HDMService.Tests
             HDMComDll.GetInstance(true).theGateClient.setPackage("RENLETIA", "PC01", ClientData("PC01", 0));
             tPowerSaverStrk strPS = new tPowerSaverStrk();
             strPS.WOLEnabled = true;
-            strPS.WOLTimeOADate = new DateTime(1900 + 0x05, 1, 1, 7, 0, 0).ToOADate();             // bit 0 Monday, bit 2 Wednesday
+            strPS.WOLTimeOADate = new DateTime(1900 + 0x45, 1, 1, 7, 0, 0).ToOADate();             // bit 0 Monday, bit 2 Wednesday, bit 6 Sunday
             strPS.Task1_WOLEnabled = true;
             strPS.Task1_WOLTimeOADate = new DateTime(1960, 1, 1, 6, 30, 0, 0x22).ToOADate();       // 1960: bit 1 Monday, bit 5 Friday
             strPS.Task2_WOLEnabled = true;
@@ -297,7 +308,7 @@ namespace HDMService.Tests
             handling.ConsoleMode = true;
             handling.OnPackageUpdate(new List<GatePackage> { extended });
             Assert.Contains("Got PowerSaver package for [RENLETIA] PC01" + Environment.NewLine +
-                            "\t\tWOL:\tMo,We\t07:00:00" + Environment.NewLine +
+                            "\t\tWOL:\tMo,We,Su\t07:00:00" + Environment.NewLine +
                             "\t\tTask 1 WOL:\tMo,Fr\t06:30" + Environment.NewLine +
                             "\t\tTask 2 WOL:\tFriday\t08:15" + Environment.NewLine +
                             "\t\tTask 3 WOL:\tdaily\t09:00", Text);
