@@ -725,7 +725,7 @@ namespace HDMService
                         this.WriteErrorToLog("An Error occurred while loading HDMCom.DLL. (Error code: " + LoadState.ToString() + ")" + Environment.NewLine + ex.Message, EventLogEntryType.Error);
                     }
                 }
-                UInt32 LoadState9 = ClassHDMComDLL.HDM9MulticastServerInit(Marshal.GetFunctionPointerForDelegate(HDMComDll.GetInstance(true).HDG9ClientMCB));
+                UInt32 LoadState9 = HDMComDll.HDM9MulticastServerInit(Marshal.GetFunctionPointerForDelegate(HDMComDll.GetInstance(true).HDG9ClientMCB));
                 DLL9HasBeenLoaded = (LoadState9 == 0);
                 if (LoadState9 != 0)
                 {

@@ -57,6 +57,11 @@ namespace HDMShare
         }
         #endregion
 
+        #region HDM11Com.DLL
+        [DllImport("HDM11Com.DLL")]
+        public static extern UInt32 HDM9MulticastServerInit(IntPtr inHDG9ClientMCB);
+        #endregion
+
         #region Structures
         public static Byte[] StructureToByteArray(Object inStructure)
         {
@@ -99,11 +104,5 @@ namespace HDMShare
             return gdpack;
         }
         #endregion
-    }
-
-    public static class ClassHDMComDLL
-    {
-        [DllImport("HDM11Com.DLL")]
-        public static extern UInt32 HDM9MulticastServerInit(IntPtr inHDG9ClientMCB);
     }
 }
