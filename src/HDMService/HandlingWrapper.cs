@@ -116,12 +116,12 @@ namespace HDMService
                                             ConsoleTextOut("Sending Shutdown to: [" + powerSaverDicItem.Value.Namespace + "] " + powerSaverDicItem.Key);
                                             if (strk.Version >= 9001000)
                                             {
-                                                CurrentGateClient.sendAction(GetSimpleSendString(PackageKind.GetPackageKindString((byte)53), String.Empty), pack);
+                                                CurrentGateClient.sendAction(GetSimpleSendString(PackageKind.GetPackageKindString(53), String.Empty), pack);
                                             }
                                             else
                                             {
                                                 String hashPass = Convert.ToBase64String(strk.PWD, 0, 32).TrimEnd(new Char[] { (char)0x00 });
-                                                CurrentGateClient.sendAction(GetSimpleSendString(PackageKind.GetPackageKindString((byte)53), hashPass), pack);
+                                                CurrentGateClient.sendAction(GetSimpleSendString(PackageKind.GetPackageKindString(53), hashPass), pack);
                                             }
                                         }
                                     }
@@ -208,7 +208,7 @@ namespace HDMService
                                 lock (CurrentGateClient)
                                 {
                                     ConsoleTextOut("Sending WOL to: [" + powerSaverDicItem.Value.Namespace + "] " + powerSaverDicItem.Key);
-                                    CurrentGateClient.sendAction(PackageKind.GetPackageKindString((byte)51), pack);
+                                    CurrentGateClient.sendAction(PackageKind.GetPackageKindString(51), pack);
                                 }
                             }
                         }
@@ -230,14 +230,13 @@ namespace HDMService
 
         private Boolean DayBitIsSetForToday(Int32 inDayBitMask, DayOfWeek inToday)
         {
-            Int32 OneBit = 0;
-            OneBit = 1 << (Int32)inToday;
+            Int32 OneBit = 1 << (Int32)inToday;
             return (inDayBitMask & OneBit) == OneBit;
         }
         private Boolean BitIsSetForTodayInsideYearField(Int32 inDayBitMask, DayOfWeek inToday)
         {
-            Int32 OneBit = 0;
-            if ((Int32)inToday == (Int32)DayOfWeek.Sunday)
+            Int32 OneBit;
+            if (inToday == DayOfWeek.Sunday)
             {
                 OneBit = 0x40;
             }

@@ -25,7 +25,7 @@ namespace HDMService
             {
                 foreach (string Arg in Args)
                 {
-                    string actArg = (Arg as string).ToLower();
+                    string actArg = Arg.ToLower();
                     if (actArg == "/console" || actArg == "console")
                     {
                         ConsoleMode = true;
