@@ -379,10 +379,10 @@ namespace HDMService
                         if (gdpack.Header.Kind == 50 && gdpack.Header.ReturnCode == 0)
                         {
                             tPowerSaverStrk strPS = new tPowerSaverStrk();
-                            String PackageClientName = package.Namespace.Remove(package.Namespace.IndexOf("_EXTENDEDDATA"));
+                            String ClientNamespace = package.Namespace.Remove(package.Namespace.IndexOf("_EXTENDEDDATA"));
                             String Clientname = HttpUtility.UrlDecode(GetClearedClientname(package.Name, gdpack.Header.Kind));
                             strPS = (tPowerSaverStrk)HDMComDll.ByteArrayToStructure(gdpack.Data, typeof(tPowerSaverStrk));
-                            GatePackage myPack = CurrentGateClient.getPackage(PackageClientName, HttpUtility.UrlEncode(Clientname));
+                            GatePackage myPack = CurrentGateClient.getPackage(ClientNamespace, HttpUtility.UrlEncode(Clientname));
                             if (myPack != null && myPack.isLocal)
                             {
                                 lock (PowerSaverDict)
@@ -401,9 +401,9 @@ namespace HDMService
 											strPS.Task3_ShutdownEnabled ||
 											strPS.Task3_WOLEnabled)
                                     {
-                                        ConsoleTextOut("Got PowerSaver package for [" + PackageClientName + "] " + Clientname + Environment.NewLine + TaskDebugOutput(strPS));
+                                        ConsoleTextOut("Got PowerSaver package for [" + ClientNamespace + "] " + Clientname + Environment.NewLine + TaskDebugOutput(strPS));
                                         NamespaceAndPowerSaver nap = new NamespaceAndPowerSaver();
-                                        nap.Namespace = PackageClientName;
+                                        nap.Namespace = ClientNamespace;
                                         nap.PowerSaverStrk = strPS;
                                         PowerSaverDict.Add(Clientname, nap);
                                     }
