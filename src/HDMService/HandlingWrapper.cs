@@ -387,7 +387,7 @@ namespace HDMService
                             {
                                 lock (PowerSaverDict)
                                 {
-                                    //we got a package from the totally sane client
+                                    //we got a package from a local client
                                     if (PowerSaverDict.ContainsKey(Clientname))
                                     {
                                         PowerSaverDict.Remove(Clientname);

@@ -19,7 +19,7 @@ using Xunit;
 
 namespace HDMService.Tests
 {
-    // The jobs of shared/JOBS.md, through HandlingWrapper as Program and the service join it.
+    // The service's work, through HandlingWrapper as Program and the service join it.
     // The proxy is a TcpListener at Options.ini's Proxy setting, 127.0.0.1:25650.
     public class HandlingWrapperTests : IDisposable
     {
