@@ -363,7 +363,7 @@ namespace HDMService
                     {
                         tClientDataDefault strk = SharedFunctions.ConvertClientDataToClientDataDefault(package.Data);
                         ConsoleTextOut(("[" + package.Namespace.Replace("RENLETIATrial", "Trial") + "] " +
-                                                Encoding.Default.GetString(strk.Name, 0, Math.Min(Math.Max(strk.NameLen, 0), strk.Name.Length)).TrimEnd(new Char[] { (Char)0x00 }).ToUpper()).PadRight(26).Remove(25) +
+                                                SharedFunctions.GetClientName(strk).ToUpper()).PadRight(26).Remove(25) +
                                                 " Online: " + Convert.ToBoolean(strk.Online).ToString().PadRight(6) +
                                                 "Timestamp: " + new DateTime(package.TimeStamp).ToString("MM/dd/yy HH:mm:ss"));
 

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Web;
 using RdtGateLib;
 
@@ -52,7 +51,7 @@ namespace HDMShare
             Byte[] ClientData = new Byte[inDataLength];
             Marshal.Copy(inClientData, ClientData, 0, inDataLength);
             tClientDataDefault strk = SharedFunctions.ConvertClientDataToClientDataDefault(ClientData);
-            String Clientname = Encoding.Default.GetString(strk.Name, 0, Math.Min(Math.Max(strk.NameLen, 0), strk.Name.Length)).TrimEnd(new Char[] { (Char)0x00 });
+            String Clientname = SharedFunctions.GetClientName(strk);
             theGateClient.setPackage("RENLETIA", HttpUtility.UrlEncode(Clientname), ClientData);
         }
         #endregion

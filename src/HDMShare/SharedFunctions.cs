@@ -40,6 +40,12 @@ namespace HDMShare
             return (tClientDataDefault)HDMComDll.ByteArrayToStructure(inData, typeof(tClientDataDefault));
         }
 
+        // The client's name: its first NameLen bytes, no more than the name field holds
+        public static String GetClientName(tClientDataDefault inClientData)
+        {
+            return Encoding.Default.GetString(inClientData.Name, 0, Math.Min(Math.Max(inClientData.NameLen, 0), inClientData.Name.Length)).TrimEnd(new Char[] { (Char)0x00 });
+        }
+
         // The namespaces that HandlingWrapper.OnPackageUpdate handles
         public static void RegisterNeededNamespaces(GateClient inGateClient)
         {
